@@ -444,7 +444,7 @@ internal class C2C3ACReader
                                     {
                                         line = line.Substring(pos1 + 1, pos2 - (pos1 + 1));
 
-                                        List<string> lParts = C2C3ACDataTypes.GetParts(line);
+                                        List<string> lParts = C2C3ACDataTypes.C2Properties.GetParts(line);
 
                                         Trace.WriteLine("");
 
@@ -972,7 +972,7 @@ internal class C2C3ACReader
             }
         }
         // Replace all instances of quotation marks with backslash quotation marks
-        private string EscapeQuotes(string line)
+        internal static string EscapeQuotes(string line)
         {
             StringBuilder response = new StringBuilder();
             char prev = ' ';

@@ -81,7 +81,7 @@ namespace C2C3AddonConverter
         /// Keeps letters and digits, turns spaces into hyphens, drops everything else, then
         /// lowercases and trims outer hyphens. For example, " Tint Color! " becomes "tint-color".
         /// </summary>
-        private string NormalizeID(string input)
+        internal static string NormalizeID(string input)
         {
             string output = "";
 
