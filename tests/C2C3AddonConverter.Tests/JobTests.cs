@@ -133,6 +133,51 @@ namespace C2C3AddonConverter.Tests
     }
 
     /// <summary>
+    /// The C3 runtime stubs of -c3stub.
+    /// </summary>
+    public class StubTests
+    {
+        [Theory]
+        [InlineData("MyPlug", "plugin", "Plugins", "DrawingPlugin", "Alert", "OnThing,Compare", "Join")]
+        [InlineData("MyBeh", "behavior", "Behaviors", "Behavior", "SetSpeed", "IsMoving", "Speed")]
+        public void C3StubWritesTheRuntimeScripts(string id, string kind, string list, string className, string actions, string conditions, string expressions)
+        {
+            string root = Fixture.Folder();
+            string dest = Path.Combine(root, "out");
+            string source = Fixture.Addon(root, id, kind == "plugin" ? Fixture.PluginEdittime : Fixture.BehaviorEdittime);
+            Fixture.Run(source, dest, "-C3Stub");
+
+            Fixture.CheckAddon(dest, kind, id);
+            Assert.Contains("SetSupportedRuntimes([\"c2\", \"c3\"])", File.ReadAllText(Path.Combine(dest, kind + ".js")));
+            string runtime = Path.Combine(dest, "c3runtime");
+            Assert.Contains(string.Format("C3.{0}.{1} = class {1}{2} extends", list, id, className), File.ReadAllText(Path.Combine(runtime, kind + ".js")));
+            // One method per ACE, named by its script name.
+            string[] names = { actions, conditions, expressions };
+            string[] files = { "actions.js", "conditions.js", "expressions.js" };
+            for (int i = 0; i < files.Length; i++)
+            {
+                Assert.Equal(names[i].Split(','), File.ReadAllLines(Path.Combine(runtime, files[i])).Where(line => line.StartsWith("\t\t") && line.EndsWith("}")).Select(line => line.Trim().Split('(')[0]));
+            }
+
+            Fixture.Run(source, dest);
+            Assert.False(Directory.Exists(runtime));
+        }
+
+        [Fact]
+        public void SingleGlobalPluginGetsTheSingleGlobalStubs()
+        {
+            string root = Fixture.Folder();
+            string dest = Path.Combine(root, "out");
+            Fixture.Run(Fixture.Addon(root, "MyPlug", Fixture.PluginEdittime.Replace("| pf_texture", "| pf_singleglobal")), dest, "-c3stub");
+
+            Fixture.CheckAddon(dest, "plugin", "MyPlug");
+            Assert.Contains("SetIsSingleGlobal(true);", File.ReadAllText(Path.Combine(dest, "plugin.js")));
+            Assert.Contains("C3.Plugins.MyPlug.Instance = class MyPlugSingleGlobalInstance extends C3.SDKInstanceBase", File.ReadAllText(Path.Combine(dest, "c3runtime", "instance.js")));
+            Assert.Contains("class MyPlugSingleGlobalType", File.ReadAllText(Path.Combine(dest, "c3runtime", "type.js")));
+        }
+    }
+
+    /// <summary>
     /// The category argument and the mapping of an add-on's own category.
     /// </summary>
     public class CategoryTests
