@@ -105,7 +105,7 @@ internal class C2C3ACReader
                 {
                     // Convert the icon to PNG
                     System.Drawing.Image im = System.Drawing.Image.FromFile(C2FileInfo.Icon.FullName);
-                    im.Save(Path.Combine(Destination.FullName, "icon.png"));
+                    im.Save(Path.Combine(Destination.FullName, "icon.png"), System.Drawing.Imaging.ImageFormat.Png);
                 }
                 catch (Exception e)
                 {

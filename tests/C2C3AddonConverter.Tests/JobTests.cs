@@ -27,6 +27,7 @@ namespace C2C3AddonConverter.Tests
             Dictionary<string, object> lang = Fixture.CheckAddon(dest, "plugin", "MyPlug");
             Assert.True(File.Exists(Path.Combine(root, "edittime.cleanest")));
             Assert.False(Directory.Exists(Path.Combine(dest, "c3runtime")));
+            Assert.False(File.Exists(Path.Combine(dest, "icon.png")));
 
             string plugin = File.ReadAllText(Path.Combine(dest, "plugin.js"));
             Assert.Contains("SetCategory(\"data-and-storage\")", plugin);
@@ -46,6 +47,31 @@ namespace C2C3AddonConverter.Tests
             Assert.Equal("Alert [b]{0}[/b] to ", lang.Get("actions", "alert")["display-text"]);
             Assert.Equal("Edit it", lang.Get("properties", "edit")["link-text"]);
             Assert.Equal("A plugin, with \"quotes\".", lang["description"]);
+        }
+
+        [Fact]
+        public void PluginIconBecomesIconPng()
+        {
+            string root = Fixture.Folder();
+            string dest = Path.Combine(root, "out");
+            string source = Fixture.Addon(root, "MyPlug", Fixture.PluginEdittime);
+            // A 16x16 32-bit icon: the icon header, one entry, then the bitmap and its mask.
+            using (BinaryWriter ico = new BinaryWriter(File.Create(Path.Combine(source, "pluginicon.ico"))))
+            {
+                ico.Write(new short[] { 0, 1, 1 }.SelectMany(BitConverter.GetBytes).ToArray());
+                ico.Write(new byte[] { 16, 16, 0, 0, 1, 0, 32, 0 });
+                ico.Write(new int[] { 40 + 16 * 16 * 4 + 16 * 4, 22, 40, 16, 32, 0x200001, 0, 0, 0, 0, 0, 0 }.SelectMany(BitConverter.GetBytes).ToArray());
+                ico.Write(Enumerable.Repeat(new byte[] { 0, 128, 255, 255 }, 16 * 16).SelectMany(pixel => pixel).Concat(new byte[16 * 4]).ToArray());
+            }
+            Fixture.Run(source, dest);
+
+            Fixture.CheckAddon(dest, "plugin", "MyPlug");
+            Assert.Contains("SetIcon(\"icon.png\", \"image/png\")", File.ReadAllText(Path.Combine(dest, "plugin.js")));
+            using (System.Drawing.Image icon = System.Drawing.Image.FromFile(Path.Combine(dest, "icon.png")))
+            {
+                Assert.Equal(System.Drawing.Imaging.ImageFormat.Png, icon.RawFormat);
+                Assert.Equal(new System.Drawing.Size(16, 16), icon.Size);
+            }
         }
 
         [Fact]
