@@ -731,14 +731,14 @@ internal class C2C3ACReader
                 writer.WriteLine("{");
                 writer.WriteLine(string.Format("\t\t\t\t\"name\": \"{0}\",", targetName));
                 writer.WriteLine(string.Format("\t\t\t\t\"description\": \"{0}\",", EscapeQuotes(description)));
-                writer.WriteLine(string.Format("\t\t\t\t\"help-url\": \"{0}\",", helpURL));
+                writer.WriteLine(string.Format("\t\t\t\t\"help-url\": \"{0}\"{1}", helpURL, effect && C2EffectSettings.parameters == null ? "" : ","));
 
                 // Effects write only their parameters. Plugins and behaviours write properties,
                 // categories and ACEs instead.
                 if (effect)
                 {
-                    // An effect with no parameters array gets no "parameters" object. The help-url
-                    // line still ends with a comma in that case.
+                    // An effect with no parameters array gets no "parameters" object, and the
+                    // help-url line then ends without a comma.
                     if (C2EffectSettings.parameters != null)
                     {
                         // Effect

@@ -125,6 +125,18 @@ namespace C2C3AddonConverter.Tests
         }
 
         [Fact]
+        public void EffectWithoutParametersGetsValidJson()
+        {
+            string root = Fixture.Folder();
+            string dest = Path.Combine(root, "out");
+            string xml = Fixture.EffectXml.Substring(0, Fixture.EffectXml.IndexOf("\t<parameters>")) + "</c2effect>";
+            Fixture.Run("-effect", Fixture.Effect(root, "plain", xml), dest);
+
+            Assert.Equal("", Fixture.Json(Path.Combine(dest, "lang", "en-US.json")).Get("text", "effects", "myglow")["help-url"]);
+            Assert.Empty((object[])Fixture.Json(Path.Combine(dest, "addon.json"))["parameters"]);
+        }
+
+        [Fact]
         public void BatchConvertsEachAddonAndGoesOnPastFailures()
         {
             string root = Fixture.Folder();
