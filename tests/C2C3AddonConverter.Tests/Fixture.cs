@@ -102,11 +102,24 @@ var property_list = [
 ";
 
         /// <summary>
+        /// The folders of the tests, emptied when a run begins.
+        /// </summary>
+        static readonly string Root = Path.Combine(Path.GetTempPath(), "c2c3-tests");
+
+        static Fixture()
+        {
+            if (Directory.Exists(Root))
+            {
+                Directory.Delete(Root, true);
+            }
+        }
+
+        /// <summary>
         /// A new empty folder.
         /// </summary>
         public static string Folder()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "c2c3-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }
