@@ -104,8 +104,10 @@ internal class C2C3ACReader
                 try
                 {
                     // Convert the icon to PNG
-                    System.Drawing.Image im = System.Drawing.Image.FromFile(C2FileInfo.Icon.FullName);
-                    im.Save(Path.Combine(Destination.FullName, "icon.png"), System.Drawing.Imaging.ImageFormat.Png);
+                    using (System.Drawing.Image im = System.Drawing.Image.FromFile(C2FileInfo.Icon.FullName))
+                    {
+                        im.Save(Path.Combine(Destination.FullName, "icon.png"), System.Drawing.Imaging.ImageFormat.Png);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -499,13 +501,13 @@ internal class C2C3ACReader
                                                     {
                                                         // Components are scaled from 0–255 to 0–1. For
                                                         // example, RGB(255,128,0) becomes [1,0.5019608,0].
-                                                        // The float text follows the current culture's
-                                                        // formatting.
+                                                        // The float text is culture-invariant, so the
+                                                        // decimal separator is always a point.
                                                         float r1 = ((float)r) / 255.0f;
                                                         float g1 = ((float)g) / 255.0f;
                                                         float b1 = ((float)b) / 255.0f;
 
-                                                        prop.InitialValue = string.Format("[{0},{1},{2}]", r1, g1, b1);
+                                                        prop.InitialValue = string.Format(System.Globalization.CultureInfo.InvariantCulture, "[{0},{1},{2}]", r1, g1, b1);
                                                     }
                                                 }
                                                 else

@@ -111,11 +111,14 @@ namespace C2C3AddonConverter
                                             line = (tempSalvage1 + tempSalvage3).Trim();
 
                                             thingfy2 = false;
+                                            isPossibleEndOfBlockComment = false;
                                             needsCheckingAgain = true;
                                             break;
                                         }
                                         else
                                         {
+                                            // Only a star right before the slash ends the comment.
+                                            isPossibleEndOfBlockComment = c == '*';
                                             continue;
                                         }
                                     }
@@ -164,11 +167,23 @@ namespace C2C3AddonConverter
                                             {
                                                 thingfy2 = true;
                                                 indexOfBlockCommentStart = i;
+
+                                                // The opening star is skipped, so it cannot end
+                                                // the comment.
+                                                i++;
                                             }
                                         }
                                     }
                                 }
                             }
+                        }
+
+                        // A block comment still open at the end of the line is cut off, and its
+                        // following lines are dropped as a comment block.
+                        if (thingfy2)
+                        {
+                            line = line.Substring(0, indexOfBlockCommentStart).Trim();
+                            inCommentBlock = true;
                         }
 
                         // Lines that are empty after stripping are not written. Later passes can
@@ -181,8 +196,9 @@ namespace C2C3AddonConverter
                 }
             }
 
-            // Pass two repairs the "flags" entry inside the GetPluginSettings section. A flags
-            // value spread over several lines is gathered into one line.
+            // Pass two repairs the "flags" entry inside the GetPluginSettings or
+            // GetBehaviorSettings section. A flags value spread over several lines is gathered
+            // into one line.
             using (TextWriter tw = new StreamWriter(step2, false, Encoding.UTF8))
             {
                 using (TextReader tr = new StreamReader(step1))
@@ -257,7 +273,7 @@ namespace C2C3AddonConverter
                                 line2Params = true;
                             }
                         }
-                        else if (line.Contains("GetPluginSettings"))
+                        else if (line.Contains("GetPluginSettings") || line.Contains("GetBehaviorSettings"))
                         {
                             inParameters = true;
                         }
@@ -382,14 +398,17 @@ namespace C2C3AddonConverter
                 {
                     if (c == '\'')
                     {
+                        // Only the closing single quote is rewritten. An escaped one goes on in
+                        // the string as a plain apostrophe, without its backslash.
                         if (lastChar != '\\')
                         {
                             inSingleQuotedString = false;
+                            c = '\"';
                         }
-
-                        // The closing single quote is always rewritten, even when it is escaped
-                        // and the string goes on.
-                        c = '\"';
+                        else
+                        {
+                            sb.Length--;
+                        }
                     }
                     else if (c == '"')
                     {

@@ -183,8 +183,9 @@ namespace C2C3AddonConverter
                             DirectoryInfo di = new DirectoryInfo(srcDir);
                             // An effect is an .xml file with an .fx file of the same base name in
                             // the same folder. An .xml file without its .fx is skipped silently.
-                            // The converter receives the path without an extension.
-                            foreach (FileInfo fiSource in di.GetFiles("*.xml"))
+                            // The converter receives the path without an extension. A missing
+                            // source folder converts nothing, as in the add-on batch above.
+                            foreach (FileInfo fiSource in di.Exists ? di.GetFiles("*.xml") : new FileInfo[0])
                             {
                                 var source = fiSource.FullName;
                                 FileInfo fiEffect = new FileInfo(Path.ChangeExtension(source, ".fx"));

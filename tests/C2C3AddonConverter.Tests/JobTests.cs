@@ -22,7 +22,17 @@ namespace C2C3AddonConverter.Tests
         {
             string root = Fixture.Folder();
             string dest = Path.Combine(root, "out");
-            Fixture.Run(Fixture.Addon(root, "MyPlug", Fixture.PluginEdittime), dest);
+            // A culture with a decimal comma, which must not reach the colour values.
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Fixture.Run(Fixture.Addon(root, "MyPlug", Fixture.PluginEdittime), dest);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             Dictionary<string, object> lang = Fixture.CheckAddon(dest, "plugin", "MyPlug");
             Assert.True(File.Exists(Path.Combine(root, "edittime.cleanest")));
@@ -79,7 +89,8 @@ namespace C2C3AddonConverter.Tests
         {
             string root = Fixture.Folder();
             string dest = Path.Combine(root, "out");
-            Fixture.Run(Fixture.Addon(root, "MyBeh", Fixture.BehaviorEdittime), dest);
+            // The flags go on over a second line.
+            Fixture.Run(Fixture.Addon(root, "MyBeh", Fixture.BehaviorEdittime.Replace("0 | bf_onlyone", "0\n\t\t\t| bf_onlyone")), dest);
 
             Fixture.CheckAddon(dest, "behavior", "MyBeh");
             string behavior = File.ReadAllText(Path.Combine(dest, "behavior.js"));

@@ -82,7 +82,8 @@ namespace C2C3AddonConverter.Tests
             string edittime = Path.Combine(folder, "edittime.js");
             File.WriteAllText(edittime, "function GetPluginSettings()\n{\n\treturn {\n\t\t\"help url\": \"http://example.com\",\n"
                 + "\t\t\"flags\": 0\n\t\t\t| pf_texture\n\t\t\t| pf_tiling,\n\t\t\"dependency\": \"a.js\"\n\t};\n};\n"
-                + "/*\n AddAction(9, af_none, 'Gone');\n*/\nAddAction(0, af_none, 'Say', /* inline */ \"Cat\",\n\t'Say \"hi\"', \"Desc.\", \"Say\");\n");
+                + "/*\n AddAction(9, af_none, 'Gone');\n*/\nAddNumberParam(\"N\", \"N.\"); /* open\n AddAction(8, af_none, 'Gone too');\n*/\n"
+                + "AddAction(0, af_none, 'Say', /* in/out */ \"Cat\",\n\t'Say \"hi\", don\\'t', \"Desc.\", \"Say\");\n");
             C2FileInfo files = new C2FileInfo();
             files.Edittime = new FileInfo(edittime);
 
@@ -92,7 +93,8 @@ namespace C2C3AddonConverter.Tests
             string[] lines = File.ReadAllLines(files.Edittime.FullName);
             Assert.Contains("\"help url\": \"http://example.com\",", lines);
             Assert.Contains("\"flags\": 0| pf_texture| pf_tiling,", lines);
-            Assert.Equal("AddAction(0, af_none, \"Say\",\"Cat\",\"Say \\\"hi\\\"\", \"Desc.\", \"Say\");", lines.Last());
+            Assert.Contains("AddNumberParam(\"N\", \"N.\");", lines);
+            Assert.Equal("AddAction(0, af_none, \"Say\",\"Cat\",\"Say \\\"hi\\\", don't\", \"Desc.\", \"Say\");", lines.Last());
             Assert.DoesNotContain(lines, line => line.Contains("Gone"));
         }
     }
