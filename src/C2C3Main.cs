@@ -234,8 +234,9 @@ namespace C2C3AddonConverter
                             fileInfo.PluginJS = new FileInfo(Path.Combine(diDest.FullName, "plugin.js"));
                             if (string.IsNullOrEmpty(category))
                             {
-                                category = reader.C2PluginSettings.Category.ToLower();
+                                category = reader.C2PluginSettings.Category;
                             }
+                            category = category.ToLower();
 
                             bool hitYa = false;
                             string maybe = null;
@@ -303,8 +304,9 @@ namespace C2C3AddonConverter
                             fileInfo.PluginJS = new FileInfo(Path.Combine(diDest.FullName, "behavior.js"));
                             if (string.IsNullOrEmpty(category))
                             {
-                                category = reader.C2BehaviourSettings.Category.ToLower();
+                                category = reader.C2BehaviourSettings.Category;
                             }
+                            category = category.ToLower();
 
                             bool hitYa = false;
                             string maybe = null;
@@ -460,8 +462,9 @@ namespace C2C3AddonConverter
 
                 if (string.IsNullOrEmpty(category))
                 {
-                    category = settings.category.ToLower();
+                    category = settings.category;
                 }
+                category = category.ToLower();
 
                 bool hitYa = false;
                 string maybe = null;
