@@ -226,14 +226,14 @@ namespace C2C3ACDataTypes
             }
 
             public ParamType PType;
-            public string Namee;
+            public string Name;
             public string Description;
             public string InitialValue;
             public List<string> Items;
 
             public string GetID()
             {
-                return C2EffectParam.NormalizeID(Namee);
+                return C2EffectParam.NormalizeID(Name);
             }
 
             public string ToJson()
@@ -427,7 +427,7 @@ namespace C2C3ACDataTypes
 
                 Parameters param = new Parameters();
                 param.PType = (Parameters.ParamType)Enum.Parse(typeof(Parameters.ParamType), function.Substring(3).Replace("Params", "").Replace("Param", ""));
-                param.Namee = paramParts[0];
+                param.Name = paramParts[0];
                 param.Description = paramParts.Count > 1 ? paramParts[1] : "";
                 param.InitialValue = paramParts.Count > 2 ? paramParts[2] : null;
 

@@ -1018,7 +1018,7 @@ internal class C2C3ACReader
                 writer.Write(string.Format("\t\t\t\t\t\t\t\"{0}\": ", action.Params[i].GetID()));
                 writer.Write("{");
                 // Parameter names and descriptions are written without EscapeQuotes.
-                writer.Write(string.Format(" \"name\":\"{0}\", \"desc\":\"{1}\"", action.Params[i].Namee, action.Params[i].Description));
+                writer.Write(string.Format(" \"name\":\"{0}\", \"desc\":\"{1}\"", action.Params[i].Name, action.Params[i].Description));
                 if (action.Params[i].Items != null && action.Params[i].Items.Count > 0)
                 {
                     writer.Write(", \"items\":{");

@@ -79,7 +79,7 @@ namespace C2C3AddonConverter
                                         // case, with spaces turned to underscores, joined by a
                                         // bare comma. For example, "Max Speed" and "Angle" become
                                         // "max_speed,angle".
-                                        sw.Write(p.Namee.ToLower().Replace(' ', '_'));
+                                        sw.Write(p.Name.ToLower().Replace(' ', '_'));
                                     }
                                 }
                                 // Actions get an empty body. Conditions return false and
@@ -124,7 +124,7 @@ namespace C2C3AddonConverter
                                         {
                                             sw.Write(",");
                                         }
-                                        sw.Write(p.Namee.ToLower().Replace(' ', '_'));
+                                        sw.Write(p.Name.ToLower().Replace(' ', '_'));
                                     }
                                 }
                                 // The placeholder result is false, so an unimplemented condition
@@ -169,7 +169,7 @@ namespace C2C3AddonConverter
                                         {
                                             sw.Write(",");
                                         }
-                                        sw.Write(p.Namee.ToLower().Replace(' ', '_'));
+                                        sw.Write(p.Name.ToLower().Replace(' ', '_'));
                                     }
                                 }
                                 // The placeholder result is 0, so an unimplemented expression
@@ -285,7 +285,7 @@ namespace C2C3AddonConverter
                                         {
                                             sw.Write(",");
                                         }
-                                        sw.Write(p.Namee.ToLower().Replace(' ', '_'));
+                                        sw.Write(p.Name.ToLower().Replace(' ', '_'));
                                     }
                                 }
                                 sw.WriteLine("){}");
@@ -327,7 +327,7 @@ namespace C2C3AddonConverter
                                         {
                                             sw.Write(",");
                                         }
-                                        sw.Write(p.Namee.ToLower().Replace(' ', '_'));
+                                        sw.Write(p.Name.ToLower().Replace(' ', '_'));
                                     }
                                 }
                                 sw.WriteLine("){ return false; }");
@@ -370,7 +370,7 @@ namespace C2C3AddonConverter
                                         {
                                             sw.Write(",");
                                         }
-                                        sw.Write(p.Namee.ToLower().Replace(' ', '_'));
+                                        sw.Write(p.Name.ToLower().Replace(' ', '_'));
                                     }
                                 }
                                 sw.WriteLine("){ return 0; }");
