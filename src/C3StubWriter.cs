@@ -139,10 +139,10 @@ namespace C2C3AddonConverter
             }
             #endregion
 
-            var lines = Resources.BehaviorExpressionsJS;
+            var expressionJS = Resources.BehaviorExpressionsJS;
             using (StreamWriter sw = new StreamWriter(Path.Combine(_di.FullName, "expressions.js")))
             {
-                using (StringReader reader = new StringReader(lines))
+                using (StringReader reader = new StringReader(expressionJS))
                 {
                     string line;
                     while ((line = reader.ReadLine()) != null)
@@ -184,10 +184,10 @@ namespace C2C3AddonConverter
             }
 
             #region instance
-            var lineb = Resources.BehaviorInstanceJS;
+            var instanceJS = Resources.BehaviorInstanceJS;
             using (StreamWriter sw = new StreamWriter(Path.Combine(_di.FullName, "instance.js")))
             {
-                using (StringReader reader = new StringReader(lineb))
+                using (StringReader reader = new StringReader(instanceJS))
                 {
                     string line;
                     while ((line = reader.ReadLine()) != null)
@@ -202,18 +202,18 @@ namespace C2C3AddonConverter
             }
             #endregion
 
-            #region type
-            var lineB = Resources.BehaviorJS;
+            #region behavior
+            var behaviorJS = Resources.BehaviorJS;
             using (StreamWriter sw = new StreamWriter(Path.Combine(_di.FullName, "behavior.js")))
             {
-                using (StringReader reader = new StringReader(lineB))
+                using (StringReader reader = new StringReader(behaviorJS))
                 {
                     string line;
                     while ((line = reader.ReadLine()) != null)
                     {
                         // The order matters. The long token "MyCompany_MyBehavior" contains
-                        // "MyBehavior". If line 186 ran first, an id of "Foo" would turn the long
-                        // token into "MyCompany_FooBehavior" instead of "Foo".
+                        // "MyBehavior". If the second Replace ran first, an id of "Foo"
+                        // would turn the long token into "MyCompany_FooBehavior" instead of "Foo".
                         line = line.Replace(@"MyCompany_MyBehavior", _id);
                         // Every remaining "MyBehavior" becomes the id plus "Behavior". For
                         // example, class MyBehavior becomes FooBehavior.
@@ -225,10 +225,10 @@ namespace C2C3AddonConverter
             #endregion
             #region type
 
-            var linec = Resources.BehaviorTypeJS;
+            var typeJS = Resources.BehaviorTypeJS;
             using (StreamWriter sw = new StreamWriter(Path.Combine(_di.FullName, "type.js")))
             {
-                using (StringReader reader = new StringReader(linec))
+                using (StringReader reader = new StringReader(typeJS))
                 {
                     string line;
                     while ((line = reader.ReadLine()) != null)
@@ -340,10 +340,10 @@ namespace C2C3AddonConverter
             }
             #endregion
 
-            var lines = Resources.PluginExpressionsJS;
+            var expressionJS = Resources.PluginExpressionsJS;
             using (StreamWriter sw = new StreamWriter(Path.Combine(_di.FullName, "expressions.js")))
             {
-                using (StringReader reader = new StringReader(lines))
+                using (StringReader reader = new StringReader(expressionJS))
                 {
                     string line;
                     while ((line = reader.ReadLine()) != null)
@@ -383,16 +383,16 @@ namespace C2C3AddonConverter
             }
 
             #region instance
-            var lineb = Resources.PluginInstanceJS;
+            var instanceJS = Resources.PluginInstanceJS;
             // A single-global plugin has a separate instance template. Both templates go through
             // the same replacements below, so the code handles either one.
             if(_isSingleGlobal)
             {
-                lineb = Resources.PluginInstanceSingleGlobalJS;
+                instanceJS = Resources.PluginInstanceSingleGlobalJS;
             }
             using (StreamWriter sw = new StreamWriter(Path.Combine(_di.FullName, "instance.js")))
             {
-                using (StringReader reader = new StringReader(lineb))
+                using (StringReader reader = new StringReader(instanceJS))
                 {
                     string line;
                     while ((line = reader.ReadLine()) != null)
@@ -410,15 +410,15 @@ namespace C2C3AddonConverter
             }
             #endregion
 
-            #region type
-            var lineB = Resources.PluginJS;
+            #region plugin
+            var pluginJS = Resources.PluginJS;
             if (_isSingleGlobal)
             {
-                lineB = Resources.PluginSingleGlobalJS;
+                pluginJS = Resources.PluginSingleGlobalJS;
             }
             using (StreamWriter sw = new StreamWriter(Path.Combine(_di.FullName, "plugin.js")))
             {
-                using (StringReader reader = new StringReader(lineB))
+                using (StringReader reader = new StringReader(pluginJS))
                 {
                     string line;
                     while ((line = reader.ReadLine()) != null)
@@ -437,14 +437,14 @@ namespace C2C3AddonConverter
             #endregion
             #region type
             
-            var linec = Resources.PluginTypeJS;
+            var typeJS = Resources.PluginTypeJS;
             if (_isSingleGlobal)
             {
-                linec = Resources.PluginTypeSingleGlobalJS;
+                typeJS = Resources.PluginTypeSingleGlobalJS;
             }
             using (StreamWriter sw = new StreamWriter(Path.Combine(_di.FullName, "type.js")))
             {
-                using (StringReader reader = new StringReader(linec))
+                using (StringReader reader = new StringReader(typeJS))
                 {
                     string line;
                     while ((line = reader.ReadLine()) != null)
