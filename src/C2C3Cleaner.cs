@@ -14,13 +14,11 @@ namespace C2C3AddonConverter
     {
         public C2C3Cleaner(C2C3ACDataTypes.C2FileInfo C2FileInfo, DirectoryInfo diDest)
         {
-            string step1 = (C2FileInfo.Edittime.FullName + ".clean");
+            // The intermediate files go in the destination directory and not beside the source.
+            // For "edittime.js" the names are "edittime.clean", "edittime.cleaner" and
+            // "edittime.cleanest".
+            string step1 = Path.Combine(diDest.FullName, Path.ChangeExtension(Path.GetFileName(C2FileInfo.Edittime.FullName), ".clean"));
             string step2 = step1 + "er";
-            // Overwrites the paths built just above, so the intermediate files go in the
-            // destination directory and not beside the source. For "edittime.js" the names are
-            // "edittime.clean", "edittime.cleaner" and "edittime.cleanest".
-            step1 = Path.Combine(diDest.FullName, Path.ChangeExtension(Path.GetFileName(C2FileInfo.Edittime.FullName), ".clean"));
-            step2 = step1 + "er";
             string step3 = step1 + "est";
 
             using (TextWriter tw = new StreamWriter(step1, false, Encoding.UTF8))
@@ -78,7 +76,7 @@ namespace C2C3AddonConverter
                             continue;
                         }
 
-                        bool thingfy2 = false;
+                        bool inInlineBlockComment = false;
                         bool isPossibleEndOfBlockComment = false;
 
                         // After an in-line block comment is cut out, the line is scanned again
@@ -94,23 +92,19 @@ namespace C2C3AddonConverter
                             {
                                 char c = line[i];
 
-                                if (thingfy2)
+                                if (inInlineBlockComment)
                                 {
                                     if (isPossibleEndOfBlockComment)
                                     {
                                         if (c == '/')
                                         {
                                             // End the comment.
-                                            string tempSalvage1 = line.Substring(0, indexOfBlockCommentStart).Trim();
-                                            string tempSalvage3 = line.Substring(i + 1, line.Length - (i + 1)).Trim();
+                                            string textBeforeComment = line.Substring(0, indexOfBlockCommentStart).Trim();
+                                            string textAfterComment = line.Substring(i + 1, line.Length - (i + 1)).Trim();
 
-                                            line = line.Substring(0, indexOfBlockCommentStart) + line.Substring(i, line.Length - (i + 1)).Trim();
+                                            line = (textBeforeComment + textAfterComment).Trim();
 
-                                            // Only this assignment decides the result; the value
-                                            // built on the line before is replaced here.
-                                            line = (tempSalvage1 + tempSalvage3).Trim();
-
-                                            thingfy2 = false;
+                                            inInlineBlockComment = false;
                                             isPossibleEndOfBlockComment = false;
                                             needsCheckingAgain = true;
                                             break;
@@ -165,7 +159,7 @@ namespace C2C3AddonConverter
                                             }
                                             else if (line[i + 1] == '*') // Start of block comment
                                             {
-                                                thingfy2 = true;
+                                                inInlineBlockComment = true;
                                                 indexOfBlockCommentStart = i;
 
                                                 // The opening star is skipped, so it cannot end
@@ -180,7 +174,7 @@ namespace C2C3AddonConverter
 
                         // A block comment still open at the end of the line is cut off, and its
                         // following lines are dropped as a comment block.
-                        if (thingfy2)
+                        if (inInlineBlockComment)
                         {
                             line = line.Substring(0, indexOfBlockCommentStart).Trim();
                             inCommentBlock = true;
