@@ -503,9 +503,9 @@ internal class C2C3ACReader
                                                         // example, RGB(255,128,0) becomes [1,0.5019608,0].
                                                         // The float text is culture-invariant, so the
                                                         // decimal separator is always a point.
-                                                        float r1 = ((float)r) / 255.0f;
-                                                        float g1 = ((float)g) / 255.0f;
-                                                        float b1 = ((float)b) / 255.0f;
+                                                        float r1 = r / 255.0f;
+                                                        float g1 = g / 255.0f;
+                                                        float b1 = b / 255.0f;
 
                                                         prop.InitialValue = string.Format(System.Globalization.CultureInfo.InvariantCulture, "[{0},{1},{2}]", r1, g1, b1);
                                                     }
@@ -1115,9 +1115,7 @@ internal class C2C3ACReader
             // there are no params.
             clone = clone.Replace("<i>", "[i]").Replace("</i>", "[/i]").Replace("<b>", "[b]").Replace("</b>", "[/b]");
 
-            response = clone;
-
-            return response;
+            return clone;
         }
 
         private static string CleanLine(string input)

@@ -351,23 +351,22 @@ namespace C2C3AddonConverter
                         fileInfo.AcesJson = new FileInfo(Path.Combine(diDest.FullName, @"aces.json"));
                         fileInfo.AddonJson = new FileInfo(Path.Combine(diDest.FullName, @"addon.json"));
 
-                        // Constructing these writer objects is what produces the output files. The
-                        // instances are not used afterwards.
+                        // Constructing these writer objects is what produces the output files.
                         if (reader.C2PluginSettings != null)
                         {
                             reader.C2PluginSettings.IsC3Stub = isC3Stub;
-                            C3PluginJS pluginJS = new C3PluginJS(fileInfo.PluginJS, reader.C2PluginSettings, reader.C2Properties, category);
-                            C3TypeJS typeJS = new C3TypeJS(fileInfo.TypeJS, reader.C2PluginSettings);
-                            C3InstanceJS instanceJS = new C3InstanceJS(fileInfo.InstanceJS, reader.C2PluginSettings);
-                            C3AddonJSON addonJSON = new C3AddonJSON(fileInfo.AddonJson, reader.C2PluginSettings);
+                            new C3PluginJS(fileInfo.PluginJS, reader.C2PluginSettings, reader.C2Properties, category);
+                            new C3TypeJS(fileInfo.TypeJS, reader.C2PluginSettings);
+                            new C3InstanceJS(fileInfo.InstanceJS, reader.C2PluginSettings);
+                            new C3AddonJSON(fileInfo.AddonJson, reader.C2PluginSettings);
                         }
                         else
                         {
                             reader.C2BehaviourSettings.IsC3Stub = isC3Stub;
-                            C3BehaviorJS pluginJS = new C3BehaviorJS(fileInfo.PluginJS, reader.C2BehaviourSettings, reader.C2Properties, category);
-                            C3TypeJS typeJS = new C3TypeJS(fileInfo.TypeJS, reader.C2BehaviourSettings);
-                            C3InstanceJS instanceJS = new C3InstanceJS(fileInfo.InstanceJS, reader.C2BehaviourSettings);
-                            C3AddonJSON addonJSON = new C3AddonJSON(fileInfo.AddonJson, reader.C2BehaviourSettings);
+                            new C3BehaviorJS(fileInfo.PluginJS, reader.C2BehaviourSettings, reader.C2Properties, category);
+                            new C3TypeJS(fileInfo.TypeJS, reader.C2BehaviourSettings);
+                            new C3InstanceJS(fileInfo.InstanceJS, reader.C2BehaviourSettings);
+                            new C3AddonJSON(fileInfo.AddonJson, reader.C2BehaviourSettings);
                         }
 
                         reader.WriteAces(fileInfo.AcesJson);
@@ -516,7 +515,7 @@ namespace C2C3AddonConverter
                 reader.C2EffectSettings = settings;
                 reader.CopyEffect(fileInfo.Runtime);
 
-                C3AddonJSON addonJSON = new C3AddonJSON(new FileInfo(Path.Combine(diDest.FullName, @"addon.json")), settings, category);
+                new C3AddonJSON(new FileInfo(Path.Combine(diDest.FullName, @"addon.json")), settings, category);
                 reader.WriteLangJSON();
 
                 Console.WriteLine("Converted: " + effectFile + ", by: " + settings.author);

@@ -85,10 +85,9 @@ namespace C2C3AddonConverter
         {
             string output = "";
 
-            string name = input;
-            for (int i = 0; i < name.Length; i++)
+            for (int i = 0; i < input.Length; i++)
             {
-                char c = name[i];
+                char c = input[i];
 
                 if (Char.IsLetterOrDigit(c))
                 {
